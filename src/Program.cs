@@ -203,8 +203,8 @@ namespace AlneDex.Database.Marketplace.Migration.PAANeedFileIdAndAcquisitionsFil
                             appToMigrate.AnnualPurchasingPlanRelationSupplier.PreviousVersionsIds.Add(app.Id);
                         }
                     }
-                    //Persist master
-                    if (createRelation)
+                    //Persist master: a new relation, or previous versions added to its relation
+                    if (createRelation || yearCompany.Count() > 1)
                     {
                         Writeline("Persist Master");
                         appToMigrate.Persist();
@@ -317,8 +317,8 @@ namespace AlneDex.Database.Marketplace.Migration.PAANeedFileIdAndAcquisitionsFil
                         }
                     }
 
-                    //Persist master
-                    if (createRelation)
+                    //Persist master: a new relation, or previous versions added to its relation
+                    if (createRelation || yearCompany.Count() > 1)
                     {
                         Writeline("Persist Master");
                         appToMigrate.Persist();
@@ -424,7 +424,7 @@ namespace AlneDex.Database.Marketplace.Migration.PAANeedFileIdAndAcquisitionsFil
             Stopwatch stopWatch = Stopwatch.StartNew();
 
             int StartIdx = 1;
-            int EndIdx = Int32.MaxValue;
+            int EndIdx = bulkSize;
             int rows = 0;
 
             var appsToMigrate = AnnualPurchasingPlanGenerated.Repository.GetAllAnnualPurchasingPlanIds(StartIdx, EndIdx);
@@ -446,8 +446,7 @@ namespace AlneDex.Database.Marketplace.Migration.PAANeedFileIdAndAcquisitionsFil
                 if (appsToMigrate.HasMoreEntities)
                 {
                     // Both bounds advance by the configured bulk size; with bulkSize=500 the
-                    // second window is 501..Int32.MaxValue+500, since EndIdx starts at
-                    // Int32.MaxValue.
+                    // windows are 1..500, 501..1000, ...
                     StartIdx += bulkSize; //preparation for next interaction (iteration)
                     EndIdx += bulkSize;
                     appsToMigrate = AnnualPurchasingPlanGenerated.Repository.GetAllAnnualPurchasingPlanIds(StartIdx, EndIdx);
@@ -548,7 +547,7 @@ namespace AlneDex.Database.Marketplace.Migration.PAANeedFileIdAndAcquisitionsFil
                     {
                         // The supplier save runs in an ambient transaction that is completed only
                         // when the service reports success; otherwise it rolls back when the scope
-                        // is disposed.
+                        // is disposed and the failure goes to the catch below.
                         using (TransactionScope transactionScope = new TransactionScope(TransactionScopeOption.Required, BaseEntity.DefaultTransactionOptions))
                         {
                             SaveAnnualPurchasingPlanSuppliersResponseMessage responseMessage = new SaveAnnualPurchasingPlanSuppliersResponseMessage();
@@ -563,6 +562,10 @@ namespace AlneDex.Database.Marketplace.Migration.PAANeedFileIdAndAcquisitionsFil
                             {
                                 transactionScope.Complete();
                             }
+                            else
+                            {
+                                throw new Exception("SaveAnnualPurchasingPlanSuppliers failed");
+                            }
                         }
 
                         Writeline("PAA affected:");
@@ -573,7 +576,8 @@ namespace AlneDex.Database.Marketplace.Migration.PAANeedFileIdAndAcquisitionsFil
                     }
                     catch (Exception ex)
                     {
-                        //Clear the file ids on the supplier plans if the save failed
+                        //Clear the file ids on the supplier plans and on the plans if the save failed,
+                        //so a rerun exports the plans again
                         SaveAnnualPurchasingPlanSuppliersResponseMessage responseMessage = new SaveAnnualPurchasingPlanSuppliersResponseMessage();
                         using (AppServiceClient appServiceClient = new AppServiceClient())
                         {
@@ -588,6 +592,12 @@ namespace AlneDex.Database.Marketplace.Migration.PAANeedFileIdAndAcquisitionsFil
                             SaveAnnualPurchasingPlanSuppliersRequestMessage message = new SaveAnnualPurchasingPlanSuppliersRequestMessage(bt);
                             message.APPs = appDataContract;
                             appServiceClient.SaveAnnualPurchasingPlanSuppliers(message);
+                        }
+                        foreach (var app in appAffected)
+                        {
+                            app.AcquisitionsFileId = null;
+                            app.NeedsFileId = null;
+                            app.Persist();
                         }
                         // Rethrowing with "throw ex" resets the stack trace; the error is caught
                         // and printed by the menu handler.

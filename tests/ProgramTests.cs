@@ -72,6 +72,8 @@ namespace Tests
             Assert.Null(Community.AnnualPurchasingPlanSupplierGenerated.Repository.GetAll()[0].AcquisitionsFileId);
             Assert.Equal(first[1].NeedsFileId, plans[1].NeedsFileId);
             Assert.Equal(2, Directory.GetFiles("Archive").Length);
+            // A bulk size of 1 reads the plans in the windows 1..1, 2..2.
+            Assert.Contains("StartIdx: 2 EndIdx: 2 ", File.ReadAllText("MigrationResult.txt"));
         }
 
         [Fact]
@@ -87,6 +89,9 @@ namespace Tests
                 Plan("AnnualPurchasingPlan", 7, "C2", 2025, "Approval", today),
                 Plan("AnnualPurchasingPlan", 8, "C2", 2026, "Draft"),
                 Plan("AnnualPurchasingPlan", 9, "C2", 2026, "Deprecated"),
+                Plan("AnnualPurchasingPlan", 10, "C3", 2025, "Published"),
+                Plan("AnnualPurchasingPlan", 11, "C3", 2025, "Published", "<AnnualPurchasingPlanRelationId>1</AnnualPurchasingPlanRelationId>"),
+                "<AnnualPurchasingPlanRelation><Id>1</Id><PreviousVersionsIds><long>99</long></PreviousVersionsIds></AnnualPurchasingPlanRelation>",
                 NA(1, "AcquisitionId", "a", "A", "B", 5), NA(2, "NeedId", "n", "C", planId: 5));
 
             Run("UpdateHistory");
@@ -102,6 +107,8 @@ namespace Tests
             Assert.Null(plans[7].AnnualPurchasingPlanRelation.Category);
             Assert.Null(plans[8].AnnualPurchasingPlanRelation);
             Assert.Null(plans[9].AnnualPurchasingPlanRelation);
+            // An existing relation of the newest published plan keeps the plans it deprecates.
+            Assert.Equal(new long[] { 99, 10 }, plans[11].AnnualPurchasingPlanRelation.PreviousVersionsIds);
         }
 
         [Fact]
@@ -115,7 +122,10 @@ namespace Tests
                 Plan("AnnualPurchasingPlanSupplier", 6, "C2", 2025, "Approval", "<AnnualPurchasingPlanRelationSupplierId>1</AnnualPurchasingPlanRelationSupplierId>"),
                 "<AnnualPurchasingPlanRelationSupplier><Id>1</Id><PreviousVersionsIds><long>99</long></PreviousVersionsIds></AnnualPurchasingPlanRelationSupplier>",
                 Plan("AnnualPurchasingPlanSupplier", 7, "C2", 2026, "Clonning"),
-                Plan("AnnualPurchasingPlanSupplier", 8, "C2", 2026, "Deprecated"));
+                Plan("AnnualPurchasingPlanSupplier", 8, "C2", 2026, "Deprecated"),
+                Plan("AnnualPurchasingPlanSupplier", 9, "C3", 2025, "Published"),
+                Plan("AnnualPurchasingPlanSupplier", 10, "C3", 2025, "Published", "<AnnualPurchasingPlanRelationSupplierId>2</AnnualPurchasingPlanRelationSupplierId>"),
+                "<AnnualPurchasingPlanRelationSupplier><Id>2</Id><PreviousVersionsIds><long>98</long></PreviousVersionsIds></AnnualPurchasingPlanRelationSupplier>");
 
             Run("UpdateSupplierHistory");
 
@@ -126,6 +136,7 @@ namespace Tests
             Assert.Equal(new long[] { 3 }, plans[4].AnnualPurchasingPlanRelationSupplier.PreviousVersionsIds);
             Assert.Equal(new long[] { 99 }, plans[6].AnnualPurchasingPlanRelationSupplier.PreviousVersionsIds);
             Assert.Null(plans[7].AnnualPurchasingPlanRelationSupplier);
+            Assert.Equal(new long[] { 98, 9 }, plans[10].AnnualPurchasingPlanRelationSupplier.PreviousVersionsIds);
         }
 
         private static void Run(string method, params object[] args)
