@@ -150,9 +150,6 @@ namespace AlneDex.Database.Marketplace.Migration.PAANeedFileIdAndAcquisitionsFil
         /// </summary>
         private static void UpdateSupplierHistory()
         {
-            Stopwatch stopWatch = Stopwatch.StartNew();
-
-            int bulkSize = Program.bulkSize;
             //Declare paa to update
             var appSuppliers = AlneDex.Entities.Community.App.AnnualPurchasingPlanSupplierGenerated.Repository.GetAll();
 
@@ -273,9 +270,6 @@ namespace AlneDex.Database.Marketplace.Migration.PAANeedFileIdAndAcquisitionsFil
         /// </summary>
         private static void UpdateHistory()
         {
-            Stopwatch stopWatch = Stopwatch.StartNew();
-
-            int bulkSize = Program.bulkSize;
             //Declare paa to update
             var appAll = AlneDex.Entities.Marketplace.App.AnnualPurchasingPlanGenerated.Repository.GetAll();
 
@@ -635,7 +629,6 @@ namespace AlneDex.Database.Marketplace.Migration.PAANeedFileIdAndAcquisitionsFil
 
             bool loadData = true;
 
-            var sb = new StringBuilder();
             using (var memoryStream = new MemoryStream())
             {
                 using (var writer = XmlWriter.Create(memoryStream, settings))
@@ -708,7 +701,7 @@ namespace AlneDex.Database.Marketplace.Migration.PAANeedFileIdAndAcquisitionsFil
                                 writer.WriteElementString("OpReference", na.Reference);
                                 writer.WriteElementString("UniqueIdentifier", na.UniqueIdentifier);
                                 writer.WriteElementString("Imported", (na.Imported.HasValue && na.Imported.Value) ? "1" : "0");
-                                writer.WriteElementString("SeleccionAbreviadaAcuerdoMarco", (na.SeleccionAbreviadaAcuerdoMarco.HasValue && na.SeleccionAbreviadaAcuerdoMarco.HasValue && na.SeleccionAbreviadaAcuerdoMarco.Value) ? "1" : "0");
+                                writer.WriteElementString("SeleccionAbreviadaAcuerdoMarco", (na.SeleccionAbreviadaAcuerdoMarco.HasValue && na.SeleccionAbreviadaAcuerdoMarco.Value) ? "1" : "0");
 
                                 writer.WriteEndElement();
                             }
@@ -778,7 +771,6 @@ namespace AlneDex.Database.Marketplace.Migration.PAANeedFileIdAndAcquisitionsFil
 
             bool loadData = true;
 
-            var sb = new StringBuilder();
             using (var memoryStream = new MemoryStream())
             {
                 using (var writer = XmlWriter.Create(memoryStream, settings))
