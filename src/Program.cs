@@ -31,7 +31,7 @@ namespace AlneDex.Database.Marketplace.Migration.PAANeedFileIdAndAcquisitionsFil
         /// before any option runs.
         /// </summary>
         private static int bulkSize = Int32.Parse(ConfigurationManager.AppSettings["MaxNumberOfLinesToRetrieveFromDBExcelExport"]);
-        static StringBuilder stringbuilder = new StringBuilder();
+        static StringBuilder migrationLog = new StringBuilder();
 
         /// <summary>
         /// With no arguments the menu repeats until Escape is pressed; otherwise the first argument
@@ -373,12 +373,12 @@ namespace AlneDex.Database.Marketplace.Migration.PAANeedFileIdAndAcquisitionsFil
                                 {
                                     if (na.Category != null)
                                     {
-                                        foreach (var cat1 in na.Category.ToList())
+                                        foreach (var categorizationItem in na.Category.ToList())
                                         {
-                                            Writeline("CategorizationItem: " + cat1.CategoryRefDataCode);
+                                            Writeline("CategorizationItem: " + categorizationItem.CategoryRefDataCode);
                                             // Items are cloned so the new categorization does not
                                             // share item instances with the acquisition or need.
-                                            cat.Items.Add(cat1.Clone());
+                                            cat.Items.Add(categorizationItem.Clone());
                                         }
                                     }
                                 }
@@ -426,7 +426,7 @@ namespace AlneDex.Database.Marketplace.Migration.PAANeedFileIdAndAcquisitionsFil
             Writeline("LoadData: " + loadData);
             while (loadData)
             {
-                Stopwatch stopWatch1 = Stopwatch.StartNew();
+                Stopwatch pageStopWatch = Stopwatch.StartNew();
                 Writeline("StartIdx: " + StartIdx + " EndIdx: " + EndIdx + " | HasMoreEntities: " + appsToMigrate.HasMoreEntities);
 
                 // Each page of ids is loaded as full entities and exported before the next page is
@@ -445,9 +445,9 @@ namespace AlneDex.Database.Marketplace.Migration.PAANeedFileIdAndAcquisitionsFil
                     EndIdx += bulkSize;
                     appsToMigrate = AnnualPurchasingPlanGenerated.Repository.GetAllAnnualPurchasingPlanIds(StartIdx, EndIdx);
                 }
-                stopWatch1.Stop();
+                pageStopWatch.Stop();
 
-                Writeline("Rows: " + rows + " Elapsed Time: " + stopWatch1.ElapsedMilliseconds + "ms");
+                Writeline("Rows: " + rows + " Elapsed Time: " + pageStopWatch.ElapsedMilliseconds + "ms");
                 Writeline("");
             }
 
@@ -457,7 +457,7 @@ namespace AlneDex.Database.Marketplace.Migration.PAANeedFileIdAndAcquisitionsFil
 
             // The log accumulated by Writeline is written to MigrationResult.txt in the working
             // directory, replacing any earlier file, only when the whole run completes.
-            File.WriteAllText("MigrationResult.txt", stringbuilder.ToString());
+            File.WriteAllText("MigrationResult.txt", migrationLog.ToString());
 
         }
 
@@ -845,7 +845,7 @@ namespace AlneDex.Database.Marketplace.Migration.PAANeedFileIdAndAcquisitionsFil
         private static void Writeline(string text)
         {
             Console.WriteLine(text);
-            stringbuilder.AppendLine(text);
+            migrationLog.AppendLine(text);
         }
 
     }
